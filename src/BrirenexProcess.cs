@@ -19,7 +19,7 @@ namespace PatchExe
 				Directory.SetCurrentDirectory(workDir);
 			try
 			{
-				Process p = new Process();
+				System.Diagnostics.Process p = new System.Diagnostics.Process();
 				ProcessStartInfo info = p.StartInfo;
 				info.FileName = file;
 				info.Arguments = args;
