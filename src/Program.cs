@@ -15,7 +15,6 @@ namespace PatchExe
         [STAThread]
         static void Main()
         {
-            Thread.CurrentThread.SetApartmentState(ApartmentState.STA);
             StreamWriter sw = null;
             String exeDir = Directory.GetCurrentDirectory();
             try
