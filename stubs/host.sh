@@ -1,7 +1,8 @@
 # Stand-in host for 更新ツール.exe under Mono: what Windows and an installed VAP would hold.
 # Lays out, once, in $VAP_HOST (default ~/vap-host): Mono's registry (MONO_REGISTRY_PATH) with the
 # values that VAP's installers leave, the install folders VAP, VAPWS, APServer and Python, and
-# copies of record.sh where the tool looks for Windows' and VAP's programs. Sourced by start.sh.
+# copies of record.sh where the tool looks for Windows' and VAP's programs. Sourced by start.sh;
+# the tests run it alone and set VAP_HOST, MONO_REGISTRY_PATH and PATH themselves (tests/Tool.cs).
 export VAP_HOST=${VAP_HOST:-$HOME/vap-host}
 stubs=$(cd "$(dirname "${BASH_SOURCE[0]}")" && pwd)
 reg() { # key folder under HKEY_LOCAL_MACHINE, in lower case, then name=value pairs
