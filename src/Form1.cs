@@ -140,7 +140,7 @@ namespace PatchExe
         private String m_exclude;
 
         // インストールファイルコピー
-        private void do_update(bool quiet) {
+        private bool do_update(bool quiet) {
 
             this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 
@@ -169,9 +169,10 @@ namespace PatchExe
                         MessageBoxButtons.OK,
                         MessageBoxIcon.Hand);
                 this.Close();
-                return;
+                return false;
             }
             this.Cursor = System.Windows.Forms.Cursors.Default;
+            return true;
         }
 
         private void run_pre_batch(bool quiet) {
@@ -259,7 +260,7 @@ namespace PatchExe
 
         }
 
-        private void do_setup() {
+        private bool do_setup() {
             // サービスをストップ
             this.procApache(false);
             this.procVAPAPServer(false);
@@ -275,10 +276,12 @@ namespace PatchExe
                     MessageBoxButtons.OK,
                     MessageBoxIcon.Hand);
                 this.Close();
+                return false;
             } else {
                 args = "/d /s:\"" + m_tmpDir + "\"";
                 ret = Process.CommandExec("cipher.exe", args, Path.GetDirectoryName(m_tmpDir),false);
             }
+            return true;
         }
 
         private void do_teardown() {
@@ -287,20 +290,21 @@ namespace PatchExe
             this.procVSLauncherService(true);
         }
 
-        private void do_run(bool quiet) {
+        private bool do_run(bool quiet) {
             try {
-                do_setup();
+                if (!do_setup()) return false;
                 run_pre_batch(quiet);
-                do_update(quiet);
+                if (!do_update(quiet)) return false;
                 run_post_patch(quiet);
             } finally {
                 this.do_teardown();
             }
+            return true;
         }
 
         private void updateButton_Click(object sender, System.EventArgs e)
         {
-            this.do_run(false);
+            if (!this.do_run(false)) return;
             MessageBox.Show("更新が正常に終了しました。",
                             "VAPWEBServer 更新ツール",
                             MessageBoxButtons.OK,

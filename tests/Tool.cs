@@ -84,17 +84,6 @@ namespace PatchExe.Tests
                             form.BeginInvoke(onWindow ?? (f => f.Close()), form);
                         }
                     }
-                    if (window != null && window.IsDisposed)
-                    {
-                        // A MessageBox shown after the window's Close ends at once on the WM_QUIT that the
-                        // Close posted. Windows posts that WM_QUIT again and Application.Run ends; Mono
-                        // does not, and its ExitThread posts to the main form: make that a live one.
-                        object thread = typeof(Application).GetNestedType("MWFThread", BindingFlags.NonPublic).GetProperty("Current").GetValue(null);
-                        var context = (ApplicationContext)thread.GetType().GetProperty("Context", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(thread);
-                        var quit = new Form();
-                        if (quit.Handle != IntPtr.Zero) context.MainForm = quit;
-                        Application.ExitThread();
-                    }
                 };
                 timer.Start();
                 try

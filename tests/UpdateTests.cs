@@ -47,12 +47,19 @@ namespace PatchExe.Tests
         }
 
         [Fact]
-        public void UpdateFileThatTarCannotUnpackIsReported()
+        public void FailedUnpackOrCopyIsReportedAndEndsTheUpdate()
         {
             string work = Tool.NewFolder();
             File.WriteAllText(Path.Combine(work, "update.ttt"), "not a tar");
             var messages = Tool.Run(work, form => ((Button)form.Controls["updateButton"]).PerformClick());
-            Assert.Equal("更新ファイルを解凍できませんでした", messages[0]);
+            Assert.Equal(new[] { "更新ファイルを解凍できませんでした" }, messages);
+
+            work = Tool.NewFolder();
+            File.WriteAllText(Tool.Host + "/VAP/file", "");
+            Tool.Package(work, "vap64/file/a.txt", "new", "postpatch/1.bat", string.Format(Batch, "postpatch"));
+            messages = Tool.Run(work, form => ((Button)form.Controls["updateButton"]).PerformClick());
+            Assert.StartsWith("コピーに失敗しました。", Assert.Single(messages));
+            Assert.DoesNotContain(File.ReadAllLines(Tool.Host + "/calls.log"), line => line.StartsWith("postpatch"));
         }
     }
 }
