@@ -19,23 +19,25 @@ namespace PatchExe
 				Directory.SetCurrentDirectory(workDir);
 			try
 			{
-				System.Diagnostics.Process p = new System.Diagnostics.Process();
-				ProcessStartInfo info = p.StartInfo;
-				info.FileName = file;
-				info.Arguments = args;
-				
-				if (!prompt)
+				using (System.Diagnostics.Process p = new System.Diagnostics.Process())
 				{
-					// With shell execute off, a relative file name is not resolved against the
-					// working directory set above.
-					info.UseShellExecute = false;
-					info.CreateNoWindow = true;
-				}
+					ProcessStartInfo info = p.StartInfo;
+					info.FileName = file;
+					info.Arguments = args;
+				
+					if (!prompt)
+					{
+						// With shell execute off, a relative file name is not resolved against the
+						// working directory set above.
+						info.UseShellExecute = false;
+						info.CreateNoWindow = true;
+					}
 
-				p.Start();
-				// Blocks until the program exits; ExitCode throws if read before exit.
-				p.WaitForExit();
-				return p.ExitCode;
+					p.Start();
+					// Blocks until the program exits; ExitCode throws if read before exit.
+					p.WaitForExit();
+					return p.ExitCode;
+				}
 			}
 			finally
 			{

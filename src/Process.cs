@@ -13,17 +13,18 @@ namespace PatchExe
                 Directory.SetCurrentDirectory(workDir);
             }
             try {
-                global::System.Diagnostics.Process cmd = new global::System.Diagnostics.Process();
-                ProcessStartInfo cmdInfo = cmd.StartInfo;
-                cmdInfo.FileName = file;
-                cmdInfo.Arguments = args;
-                if (!prompt) {
-                    cmdInfo.UseShellExecute = false;
-                    cmdInfo.CreateNoWindow = true;
+                using (global::System.Diagnostics.Process cmd = new global::System.Diagnostics.Process()) {
+                    ProcessStartInfo cmdInfo = cmd.StartInfo;
+                    cmdInfo.FileName = file;
+                    cmdInfo.Arguments = args;
+                    if (!prompt) {
+                        cmdInfo.UseShellExecute = false;
+                        cmdInfo.CreateNoWindow = true;
+                    }
+                    cmd.Start();
+                    cmd.WaitForExit();
+                    ret = cmd.ExitCode;
                 }
-                cmd.Start();
-                cmd.WaitForExit();
-                ret = cmd.ExitCode;
             } finally {
                 Directory.SetCurrentDirectory(oldDir);
             }
