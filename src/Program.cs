@@ -53,11 +53,10 @@ namespace PatchExe
 
                 // ルートディレクトリ下のprocessが起動しているかチェクする
                 System.Diagnostics.Process[] ps = System.Diagnostics.Process.GetProcesses();
-                String vapRoot = vapRootDir;
                 foreach(System.Diagnostics.Process p in ps){
                     try
                     {
-                        if (p.ProcessName == "VAP" && p.MainModule.FileName == vapRoot + @"\VAP.exe")
+                        if (p.ProcessName == "VAP" && p.MainModule.FileName == vapRootDir + @"\VAP.exe")
                         {
                             MessageBox.Show(
                                 "Visual Analytics Platform(VAP.exe)を終了してください。",
@@ -67,7 +66,7 @@ namespace PatchExe
                             return;
                         }
 
-                        if (p.ProcessName == "VAPForBatch" && p.MainModule.FileName == vapRoot + @"\VAPForBatch.exe")
+                        if (p.ProcessName == "VAPForBatch" && p.MainModule.FileName == vapRootDir + @"\VAPForBatch.exe")
                         {
                             MessageBox.Show(
                                 "VAPのバッチプロセス(VAPInterfaceClient.exe,VAPConsoleBatch.exe)を終了してください。",
@@ -127,7 +126,7 @@ namespace PatchExe
                 }
 
                 var tmpDir = Path.GetFullPath(Path.Combine(exeDir, "VAPWEBServer"));
-                var wsUM = Path.GetFullPath(Path.Combine(tmpDir, "patch"));
+                var excludeDir = Path.GetFullPath(Path.Combine(tmpDir, "patch"));
                 //処理開始
                 Form1 f = new Form1();
                 f.SetRootDir(vapRootDir);
@@ -136,7 +135,7 @@ namespace PatchExe
                 f.SetUpdateFile(updateFile);
                 f.SetFileDate(strWt);
                 f.SetPatchDate(patchDate);
-                f.SetExcludeDir(wsUM);
+                f.SetExcludeDir(excludeDir);
                 if (File.Exists("./quiet.txt")) {
                     f.quietUpdate();
                 }else{
