@@ -386,9 +386,9 @@ namespace PatchExe
         {
             this.m_patchDate = patchDate;
         }
-        public void SetExcludeDir(String tmpDir)
+        public void SetExcludeDir(String excludeDir)
         {
-            this.m_exclude = tmpDir;
+            this.m_exclude = excludeDir;
         }
 
         public void quietUpdate() {
