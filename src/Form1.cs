@@ -144,24 +144,20 @@ namespace PatchExe
 
             this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
 
-            String tmpDir = this.m_tmpDir;
-            String dstDir = this.m_rootDir;
-            String wsDir = this.m_vapwsDir;
-
             try {
                 String vapdir, wsdir;
                 if (is_64bit_os()) {
-                    vapdir = tmpDir + @"\vap64\";
-                    wsdir = tmpDir + @"\vapws64\";
+                    vapdir = this.m_tmpDir + @"\vap64\";
+                    wsdir = this.m_tmpDir + @"\vapws64\";
                 } else {
-                    vapdir = tmpDir + @"\vap32\";
-                    wsdir = tmpDir + @"\vapws32\";
+                    vapdir = this.m_tmpDir + @"\vap32\";
+                    wsdir = this.m_tmpDir + @"\vapws32\";
                 }
                 if (Directory.Exists(vapdir)) {
-                    this.copyFile(vapdir, dstDir);
+                    this.copyFile(vapdir, this.m_rootDir);
                 }
                 if (Directory.Exists(wsdir)) {
-                    this.copyFile(wsdir, wsDir);
+                    this.copyFile(wsdir, this.m_vapwsDir);
                 }
             } catch (Exception e) {
                 MessageBox.Show("コピーに失敗しました。\n" + e.Message,
