@@ -188,10 +188,9 @@ namespace PatchExe
             String[] files = Directory.GetFiles(batchDir);
             String arg = "\"" + m_rootDir + "\" \"" + m_vapwsDir + "\"";
             this.Cursor = System.Windows.Forms.Cursors.WaitCursor;
-            int ret;
             for (int i = 0; i < files.Length; i++) {
                 if (files[i].EndsWith(".bat") || files[i].EndsWith(".exe")) {
-                    ret = Process.CommandExec(files[i], arg, batchDir, !quiet);
+                    Process.CommandExec(files[i], arg, batchDir, !quiet);
                 }
             }
             this.Cursor = System.Windows.Forms.Cursors.Default;
@@ -224,11 +223,10 @@ namespace PatchExe
 
         private void procVAPAPServer(bool start) { 
             String ROOTDIR;
-            String apsname, procfile, arg;
+            String procfile, arg;
             ROOTDIR = GetRegValue(@"SOFTWARE\MivaRen.\Visual Analytics Platform APServer\INFO", "ROOTDIR", false, false);
             if (ROOTDIR != "") {
-                apsname = ROOTDIR;
-                procfile = apsname + @"\aps\bin\VAPAPTools.exe";
+                procfile = ROOTDIR + @"\aps\bin\VAPAPTools.exe";
                 if(File.Exists(procfile)) {
                     if (start)
                         arg = "config start";
@@ -275,7 +273,7 @@ namespace PatchExe
                 return false;
             } else {
                 args = "/d /s:\"" + m_tmpDir + "\"";
-                ret = Process.CommandExec("cipher.exe", args, Path.GetDirectoryName(m_tmpDir),false);
+                Process.CommandExec("cipher.exe", args, Path.GetDirectoryName(m_tmpDir),false);
             }
             return true;
         }
