@@ -27,8 +27,6 @@ namespace PatchExe
 				
 					if (!prompt)
 					{
-						// With shell execute off, a relative file name is not resolved against the
-						// working directory set above.
 						info.UseShellExecute = false;
 						info.CreateNoWindow = true;
 					}
